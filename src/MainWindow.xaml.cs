@@ -198,7 +198,7 @@ namespace SpyderPresetRecall
             {
                 if (!client.IsRunning || this.selectedPage == -1)
                 {
-                    this.lbPresets.ItemsSource = null;
+                    this.Registers = null;
                     return;
                 }
 
@@ -227,7 +227,7 @@ namespace SpyderPresetRecall
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Error updating preset list: " + ex.Message, "Error Updating", MessageBoxButton.OK, MessageBoxImage.Warning);
-                this.lbPresets.ItemsSource = null;
+                this.Registers = null;
             }
         }
 
