@@ -93,6 +93,10 @@ namespace SpyderPresetRecall
 
         private async Task currentScriptCueWorker_DoWork(object workerState)
         {
+            // The UI thread may replace or clear the client while this runs, so one client is
+            // used for the whole run.
+            SpyderUdpClient client = this.client;
+            if (client == null) return;
             List<int> registerIDs = null;
             // The worker runs off the UI thread, so the register IDs are copied on the dispatcher
             // before any network calls. Each ID is then queried without touching the bound list.
@@ -104,7 +108,7 @@ namespace SpyderPresetRecall
                 }
             }));
 
-            if (this.registers != null && this.registers.Count > 0)
+            if (registerIDs != null && registerIDs.Count > 0)
             {
                 var statesByRegisterID = new Dictionary<int, State>();
 
@@ -112,7 +116,7 @@ namespace SpyderPresetRecall
                 {
                     // Running cue mapping: a negative result means Off, 0 means Preview, and any
                     // positive value means Program.
-                    int scriptId = await this.client.GetRunningCommandKeyCue(registerId);
+                    int scriptId = await client.GetRunningCommandKeyCue(registerId);
                     State state = State.Off;
                     if (scriptId < 0) state = State.Off;
                     else if (scriptId == 0) state = State.Preview;
@@ -244,7 +248,9 @@ namespace SpyderPresetRecall
 
                 // The handler is attached to the template Grid, so e.Source is an element whose
                 // DataContext is the clicked register. The Transparent background lets the whole
-                // row width receive clicks. It fires on any mouse-down, not only on double-clicks.
+                // row width receive clicks. It fires on every mouse-down, so only the second click
+                // of a double-click recalls; a single click just selects the row.
+                if (e.ClickCount != 2) return;
                 var element = e.Source as FrameworkElement;
                 if (element == null) return;
 
@@ -297,7 +303,9 @@ namespace SpyderPresetRecall
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Exception updating: " + ex.Message, "Error Updating", MessageBoxButton.OK, MessageBoxImage.Warning);
+                // The dead client is cleared so that the next refresh builds a new one.
                 if (this.client != null) this.client.Shutdown();
+                this.client = null;
             }
         }
 
