@@ -337,7 +337,7 @@ namespace SpyderPresetRecall
             if (this.PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(propertyName)); 
         }
 
-        private void cbIPAddress_SelectionChanged_1(object sender, SelectionChangedEventArgs e)
+        private void cbIPAddress_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Any change of server selection reconnects and reloads the pages.
             btnRefresh_Click(null, null);
