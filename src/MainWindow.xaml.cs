@@ -116,10 +116,10 @@ namespace SpyderPresetRecall
                 {
                     // Running cue mapping: a negative result means Off, 0 means Preview, and any
                     // positive value means Program.
-                    int scriptId = await client.GetRunningCommandKeyCue(registerId);
+                    int runningCue = await client.GetRunningCommandKeyCue(registerId);
                     State state = State.Off;
-                    if (scriptId < 0) state = State.Off;
-                    else if (scriptId == 0) state = State.Preview;
+                    if (runningCue < 0) state = State.Off;
+                    else if (runningCue == 0) state = State.Preview;
                     else state = State.Program;
 
                     statesByRegisterID.Add(registerId, state);
