@@ -104,7 +104,7 @@ namespace SpyderPresetRecall
             {
                 if (this.registers != null)
                 {
-                    registerIDs = new List<int>(this.registers.Select<CommandKeyRegister, int>(r => r.RegisterID));
+                    registerIDs = new List<int>(this.registers.Select(r => r.RegisterID));
                 }
             }));
 
@@ -136,8 +136,7 @@ namespace SpyderPresetRecall
                         {
                             if (statesByRegisterID.ContainsKey(register.RegisterID))
                             {
-                                var state = statesByRegisterID[register.RegisterID];
-                                register.State = state;
+                                register.State = statesByRegisterID[register.RegisterID];
                             }
                             else
                             {
@@ -206,8 +205,6 @@ namespace SpyderPresetRecall
                     return;
                 }
 
-                int pageIndex = this.selectedPage;
-
                 IEnumerable<IRegister> presets = await this.client.GetRegisters(RegisterType.CommandKeys);
                 List<CommandKeyRegister> registers = null;
                 if (presets != null)
@@ -217,7 +214,7 @@ namespace SpyderPresetRecall
                     registers =
                         presets
                         .Where(r => r.PageIndex == this.selectedPage)
-                        .Select<IRegister, CommandKeyRegister>(r => new CommandKeyRegister(r))
+                        .Select(r => new CommandKeyRegister(r))
                         .ToList();
                     // Wakes the worker at once, so the live states of a newly loaded page appear
                     // without waiting for the next 2-second tick.
