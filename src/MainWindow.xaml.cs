@@ -310,9 +310,9 @@ namespace SpyderPresetRecall
         {
             if (registers == null || drawingData == null) return;
 
-            // Key frames with LastScript -1 are ignored. A LastCue above 2 is clamped to 2, so
-            // LastCue 5 gives (State)2, the same as LastCue 2.
-            var states = drawingData.DrawingKeyFrames.Values.Where(dkf => dkf.LastScript != -1).Select(dkf => new { ScriptID = dkf.LastScript, State = (State)(dkf.LastCue > 2 ? 2 : dkf.LastCue) }).ToList();
+            // Key frames with LastScript -1 are ignored. A LastCue above Program's value is
+            // clamped to Program, so LastCue 5 gives Program, the same as LastCue 2.
+            var states = drawingData.DrawingKeyFrames.Values.Where(dkf => dkf.LastScript != -1).Select(dkf => new { ScriptID = dkf.LastScript, State = dkf.LastCue > (int)State.Program ? State.Program : (State)dkf.LastCue }).ToList();
             foreach (var register in registers)
             {
                 // A register with no matching key frame is set to Off.
